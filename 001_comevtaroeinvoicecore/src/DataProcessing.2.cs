@@ -15,8 +15,6 @@ namespace com.evtaro.einvoice.core
 {
     public static partial class DataProcessing
     {
-        public static Uri URL_UPDATE;
-        public static Uri URL_DATA;
         public static string URL_API_UPDATE = "/api/services/app/FileUploads/UpdateContent";
         public static string URL_API_DATA = "/api/services/app/FileUploads/GetFileById";
         private static string apiUserName = "<API_USER_NAME>";
@@ -67,7 +65,7 @@ namespace com.evtaro.einvoice.core
                     var byteData = json.PdfData;
                     var cert = Token.GetCertificate(json.TaxCode);
                     Logger.Infor("get cert complete");
-                    var data = PdfSigner.Sign(byteData, cert.Certificate);
+                    var data = Utilities.PdfSigner.Sign(byteData, cert.Certificate);
                     Logger.Infor("sign complete");
                     json.PdfData = data;
                     json.Result = "OK";

@@ -1,0 +1,7 @@
+namespace com.evtaro.einvoice.core.Models
+{
+    public class ResultData
+    {
+        public string Result { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace com.evtaro.einvoice.core.Models
+{
+    public class ResultGetData
+    {
+        public Notify Result { get; set; }
+    }
+}
