@@ -49,6 +49,7 @@ namespace ESignLibrary
                     new[] { DotNetUtilities.FromX509Certificate(cert) }, null, PdfSignatureAppearance.WincerSigned);
                 appearance.SignDate = signDate;
                 appearance.Render = (PdfSignatureAppearance.SignatureRender)signRender;
+                appearance.Acro6Layers = true;
                 appearance.Layer2Font = new Font(BaseFont.CreateFont(PathOfFont, BaseFont.IDENTITY_H, BaseFont.EMBEDDED), 8);
                 appearance.SetVisibleSignature(rect, page, null);
                 stamper.Close();
