@@ -63,14 +63,16 @@ namespace Security.Tests
             new object[] { "<CTu><DLCTu Id=\"data123\"><So>1</So></DLCTu></CTu>", "/CTu/DSCKS/TCTTNhap", "TCTTNhap-data123" },
             new object[] { "<BKe><DLBTHop Id=\"data123\"><TTChung><TCCTTNhap>1</TCCTTNhap></TTChung></DLBTHop></BKe>", "/BKe/DSCKS/TChuc", "TChuc-data123" },
             new object[] { "<TDiep><TTChung><MLTDiep>206</MLTDiep></TTChung><DLieu Id=\"dataMTT123\"><So>1</So></DLieu></TDiep>", "/TDiep/CKSNNT", "NNT-dataMTT123" },
+            new object[] { Invoice("data123"), "/HDon/DSCKS/NMua", "NMua", 1 },
+            new object[] { "<BLai><DLBLai Id=\"data123\"><So>1</So></DLBLai></BLai>", "/BLai/DSCKS/TCNBLai", "TCNBLai", 1 },
             new object[] { "<ChangePassword><DLHDon Id=\"data123\"><NewPassword>x</NewPassword></DLHDon></ChangePassword>", "/ChangePassword/DSCKS/NBan", "NBan-data123" },
         };
 
         [Theory]
         [MemberData(nameof(SellerDocuments))]
-        public void SignsEachDocumentKindIntoItsSlot(string content, string slot, string signatureId)
+        public void SignsEachDocumentKindIntoItsSlot(string content, string slot, string signatureId, int signer = 0)
         {
-            var result = CertificateFixture.Process(Request(content));
+            var result = CertificateFixture.Process(Request(content, signer));
 
             Assert.Null(result.Note);
             Assert.Equal("1.0", result.SignVersion);

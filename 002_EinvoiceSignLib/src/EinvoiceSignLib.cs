@@ -71,7 +71,7 @@ namespace EinvoiceSignLib
             // This URI must equal the DataObject Id set in AddProperties or AddPropertiesTT123
             // ("Object-" plus the same Id). That match is what puts the signing time under the
             // signature.
-            Reference reference2 = new Reference { Uri = "#Object-" + defaultSigner };
+            Reference reference2 = new Reference { Uri = "#Object-" + signedXml.Signature.Id };
             reference2.AddTransform(new XmlDsigEnvelopedSignatureTransform());
             signedXml.AddReference(reference2);
 
