@@ -25,20 +25,19 @@ namespace ESignLibrary
         /// <summary>Signs on page trang, in its lower right corner, LeNgang and LeDoc away from the edges.</summary>
         public static void ETAXSignPDFTSD(X509Certificate2 cert, DateTime signDate, byte[] input, ref byte[] output)
         {
-            var page = new PdfReader(input).GetPageSize(trang);
-            var rect = new Rectangle(page.Right - LeNgang - signWidth, page.Bottom + LeDoc,
-                page.Right - LeNgang, page.Bottom + LeDoc + signHeight);
-            output = SignPdf(cert, signDate, input, rect, trang);
+            output = SignPdf(cert, signDate, input, trang, size => new Rectangle(size.Right - LeNgang - signWidth,
+                size.Bottom + LeDoc, size.Right - LeNgang, size.Bottom + LeDoc + signHeight));
         }
 
         /// <summary>Signs on the page given, with the lower left corner of the signature at (x, y).</summary>
         public static void EContractSignPDF(float x, float y, int page, X509Certificate2 cert, DateTime signDate,
             byte[] input, ref byte[] output, ref SignJson signJson)
         {
-            output = SignPdf(cert, signDate, input, new Rectangle(x, y, x + signWidth, y + signHeight), page);
+            output = SignPdf(cert, signDate, input, page, size => new Rectangle(x, y, x + signWidth, y + signHeight));
         }
 
-        private static byte[] SignPdf(X509Certificate2 cert, DateTime signDate, byte[] input, Rectangle rect, int page)
+        /// <summary>Signs on the page given, where place turns the page's size into the signature's rectangle.</summary>
+        private static byte[] SignPdf(X509Certificate2 cert, DateTime signDate, byte[] input, int page, Func<Rectangle, Rectangle> place)
         {
             var reader = new PdfReader(input);
             using (var output = new MemoryStream())
@@ -51,7 +50,7 @@ namespace ESignLibrary
                 appearance.Render = (PdfSignatureAppearance.SignatureRender)signRender;
                 appearance.Acro6Layers = true;
                 appearance.Layer2Font = new Font(BaseFont.CreateFont(PathOfFont, BaseFont.IDENTITY_H, BaseFont.EMBEDDED), 8);
-                appearance.SetVisibleSignature(rect, page, null);
+                appearance.SetVisibleSignature(place(reader.GetPageSize(page)), page, null);
                 stamper.Close();
                 reader.Close();
                 return output.ToArray();
