@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using com.evtaro.einvoice.core;
@@ -8,10 +9,7 @@ using com.evtaro.einvoice.core.Utilities;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Org.BouncyCastle.Asn1.X509;
-using Org.BouncyCastle.Crypto;
-using Org.BouncyCastle.Crypto.Generators;
 using Org.BouncyCastle.Crypto.Operators;
-using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Security;
 using Xunit;
@@ -35,9 +33,15 @@ namespace Security.Tests
             var font = AppDomain.CurrentDomain.BaseDirectory + "times.ttf";
             if (!File.Exists(font))
                 File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "times.ttf"), font);
-            var generator = new RsaKeyPairGenerator();
-            generator.Init(new KeyGenerationParameters(new SecureRandom(), 2048));
-            var keys = generator.GenerateKeyPair();
+            // Mono's key store loses the private key when one of its parts starts with a zero byte
+            // (about one key in forty), so such a key is drawn again.
+            RSAParameters parameters;
+            do
+            {
+                using (var generated = new RSACryptoServiceProvider(2048))
+                    parameters = generated.ExportParameters(true);
+            } while (new[] { parameters.D, parameters.P, parameters.Q, parameters.DP, parameters.DQ, parameters.InverseQ }.Any(part => part[0] == 0));
+            var keys = DotNetUtilities.GetRsaKeyPair(parameters);
             var name = new X509Name("CN=Cong ty Kiem thu, UID=MST:" + TaxCode);
             var builder = new Org.BouncyCastle.X509.X509V3CertificateGenerator();
             builder.SetSerialNumber(BigInteger.ValueOf(DateTime.Now.Ticks));
@@ -53,7 +57,7 @@ namespace Security.Tests
             var container = BitConverter.ToString(SHA256.Create().ComputeHash(issued.GetTbsCertificate())).Replace("-", "");
             using (var key = new RSACryptoServiceProvider(new CspParameters { KeyContainerName = container }))
             {
-                key.ImportParameters(DotNetUtilities.ToRSAParameters((RsaPrivateCrtKeyParameters)keys.Private));
+                key.ImportParameters(parameters);
                 key.PersistKeyInCsp = true;
             }
             Certificate = new X509Certificate2(issued.GetEncoded());
