@@ -18,12 +18,19 @@ namespace Security.Tests
 {
     /// <summary>
     /// Makes a certificate valid from a month ago, with a tax code in its subject, and puts it with
-    /// its private key into Mono's CurrentUser My store, where Token.GetCertificate looks for it.
+    /// its private key into Mono's CurrentUser My store, where Token.GetCertificate looks for it, and
+    /// into the Trust store as its own root. Beside it, two certificates that no trusted root vouches for
+    /// go into My: one for another taxpayer and one for a test branch.
     /// </summary>
     public class CertificateFixture : IDisposable
     {
         public const string TaxCode = "0109876543";
+        public const string UntrustedTaxCode = "0100000017";
+        public const string TestBranchTaxCode = "0101300842-999";
         public X509Certificate2 Certificate { get; }
+        /// <summary>The other taxpayer's certificate, as the store gives it, with its key.</summary>
+        public X509Certificate2 Untrusted { get; private set; }
+        private readonly X509Certificate2[] stored;
 
         public CertificateFixture()
         {
@@ -33,16 +40,40 @@ namespace Security.Tests
             var font = AppDomain.CurrentDomain.BaseDirectory + "times.ttf";
             if (!File.Exists(font))
                 File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "times.ttf"), font);
-            // Mono's key store loses the private key when one of its parts starts with a zero byte
-            // (about one key in forty), so such a key is drawn again.
+            Certificate = Issue("CN=Cong ty Kiem thu, UID=MST:" + TaxCode, NewKey());
+            var otherKey = NewKey();
+            var untrusted = Issue("CN=Cong ty Khac, UID=MST:" + UntrustedTaxCode, otherKey);
+            stored = new[] { Certificate, untrusted, Issue("CN=Chi nhanh thu nghiem, UID=MST:" + TestBranchTaxCode, otherKey) };
+            WithStore(StoreName.My, store =>
+            {
+                foreach (var code in new[] { TaxCode, UntrustedTaxCode, TestBranchTaxCode })
+                    store.RemoveRange(store.Certificates.Find(X509FindType.FindBySubjectName, code, false));
+                store.AddRange(new X509Certificate2Collection(stored));
+            });
+            WithStore(StoreName.My, store => Untrusted = store.Certificates.Find(X509FindType.FindByThumbprint, untrusted.Thumbprint, false)[0]);
+            WithStore(StoreName.Root, store => store.Add(Certificate));
+        }
+
+        /// <summary>
+        /// Mono's key store loses the private key when one of its parts starts with a zero byte
+        /// (about one key in forty), so such a key is drawn again.
+        /// </summary>
+        private static RSAParameters NewKey()
+        {
             RSAParameters parameters;
             do
             {
                 using (var generated = new RSACryptoServiceProvider(2048))
                     parameters = generated.ExportParameters(true);
             } while (new[] { parameters.D, parameters.P, parameters.Q, parameters.DP, parameters.DQ, parameters.InverseQ }.Any(part => part[0] == 0));
+            return parameters;
+        }
+
+        /// <summary>Makes a self-signed certificate, its key kept where Mono looks for a stored certificate's key.</summary>
+        private static X509Certificate2 Issue(string subject, RSAParameters parameters)
+        {
             var keys = DotNetUtilities.GetRsaKeyPair(parameters);
-            var name = new X509Name("CN=Cong ty Kiem thu, UID=MST:" + TaxCode);
+            var name = new X509Name(subject);
             var builder = new Org.BouncyCastle.X509.X509V3CertificateGenerator();
             builder.SetSerialNumber(BigInteger.ValueOf(DateTime.Now.Ticks));
             builder.SetIssuerDN(name);
@@ -60,22 +91,18 @@ namespace Security.Tests
                 key.ImportParameters(parameters);
                 key.PersistKeyInCsp = true;
             }
-            Certificate = new X509Certificate2(issued.GetEncoded());
-            WithStore(store =>
-            {
-                store.RemoveRange(store.Certificates.Find(X509FindType.FindBySubjectName, TaxCode, false));
-                store.Add(Certificate);
-            });
+            return new X509Certificate2(issued.GetEncoded());
         }
 
         public void Dispose()
         {
-            WithStore(store => store.Remove(Certificate));
+            WithStore(StoreName.My, store => store.RemoveRange(new X509Certificate2Collection(stored)));
+            WithStore(StoreName.Root, store => store.Remove(Certificate));
         }
 
-        private static void WithStore(Action<X509Store> action)
+        private static void WithStore(StoreName name, Action<X509Store> action)
         {
-            var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+            var store = new X509Store(name, StoreLocation.CurrentUser);
             store.Open(OpenFlags.ReadWrite);
             action(store);
             store.Close();

@@ -1,8 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using com.evtaro.einvoice.core.Models;
 using Xunit;
@@ -21,23 +20,20 @@ namespace Security.Tests
             this.fixture = fixture;
         }
 
-        /// <summary>Starts the contract API stand-in on a free loopback port, serving a folder of its own.</summary>
+        /// <summary>Starts the contract API stand-in where the apiSign setting points, serving a folder of its own.</summary>
         private static Uri StartContractApi()
         {
             Directory.CreateDirectory(Folder);
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            var listener = ContractApi.Program.Listen(port);
+            var url = new Uri(ConfigurationManager.AppSettings["apiSign"]);
+            var listener = ContractApi.Program.Listen(url.Port);
             new Thread(() => ContractApi.Program.Serve(listener, Folder)) { IsBackground = true }.Start();
-            return new Uri($"http://127.0.0.1:{port}/");
+            return url;
         }
 
-        private static SignJson Request(string id) => new SignJson
+        private static SignJson Request(string id, Uri urlApi = null) => new SignJson
         {
             TaxCode = CertificateFixture.TaxCode,
-            UrlApi = ContractApiUrl,
+            UrlApi = urlApi ?? ContractApiUrl,
             PdfDatas = new List<EContract>
             {
                 new EContract
@@ -78,6 +74,15 @@ namespace Security.Tests
             Assert.Equal("ERROR", result.Result);
             Assert.Equal("CERT_CANCEL", result.Note);
             Assert.False(File.Exists(Path.Combine(Folder, "HD404.signed.pdf")));
+        }
+
+        [Fact]
+        public void RefusesAnApiOtherThanTheConfiguredOne()
+        {
+            var result = CertificateFixture.Process(Request("HD001", new UriBuilder(ContractApiUrl) { Port = ContractApiUrl.Port + 1 }.Uri));
+
+            Assert.Equal("ERROR", result.Result);
+            Assert.Equal("INVALID_CONTENT", result.Note);
         }
     }
 }

@@ -58,6 +58,7 @@ namespace Security.Tests
             new object[] { InvoiceTT32(), "/*", "seller" },
             new object[] { "<TKhai><DLTKhai Id=\"data123\"><KyKKhai>12/2026</KyKKhai></DLTKhai></TKhai>", "/TKhai/DSCKS/NNT", "NNT-data123" },
             new object[] { "<TBao><DLTBao Id=\"data123\"><So>1</So></DLTBao></TBao>", "/TBao/DSCKS/NNT", "NNT-data123" },
+            new object[] { "<TBao><DLTBao Id=\"data123\"><So>1</So></DLTBao><DSCKS><NNT /></DSCKS></TBao>", "/TBao/DSCKS/NNT", "NNT-data123" },
             new object[] { "<BTHDLieu><DLBTHop Id=\"data123\"><TTChung><LHHoa>1</LHHoa></TTChung></DLBTHop></BTHDLieu>", "/BTHDLieu/DSCKS/NNT", "NNT-data123" },
             new object[] { "<BLai><DLBLai Id=\"data123\"><So>1</So></DLBLai></BLai>", "/BLai/DSCKS/TCTPhi", "TCTPhi-data123" },
             new object[] { "<CTu><DLCTu Id=\"data123\"><So>1</So></DLCTu></CTu>", "/CTu/DSCKS/TCTTNhap", "TCTTNhap-data123" },
@@ -114,7 +115,13 @@ namespace Security.Tests
             lateInvoice.Eivs[0].NGAY_HOA_DON = DateTime.Now.AddDays(-1);
             var empty = Request(null);
             empty.Eivs.Clear();
+            var untrusted = Request(Invoice("data123"));
+            untrusted.TaxCode = CertificateFixture.UntrustedTaxCode;
+            var testBranchCert = Request(Invoice("data123"));
+            testBranchCert.TaxCode = "0101300842";
             yield return new object[] { CertificateFixture.Message(noCert), "NO_CERT" };
+            yield return new object[] { CertificateFixture.Message(untrusted), "CERT_CRL" };
+            yield return new object[] { CertificateFixture.Message(testBranchCert), "CERT_NOTMATCH" };
             yield return new object[] { CertificateFixture.Message(Request(Invoice("data123", "NLap", past))), "CERT_INSPIRE" };
             yield return new object[] { CertificateFixture.Message(Request(InvoiceTT32($"<inv:NGAY_BIEN_BAN>{past}</inv:NGAY_BIEN_BAN>"))), "CERT_BB_INSPIRE" };
             yield return new object[] { CertificateFixture.Message(lateInvoice), "CERT_NHTLHNSV" };
@@ -145,6 +152,11 @@ namespace Security.Tests
 
             doc.GetElementsByTagName("inv:invoiceIssuedDate")[0].InnerText = "2020-01-01";
             Assert.False(XmlSigner.VerifyXmlFile(doc));
+
+            var resigned = new XmlDocument();
+            resigned.LoadXml(InvoiceTT32());
+            resigned.LoadXml(XmlSigner.Sign(resigned, fixture.Untrusted, "data", "seller"));
+            Assert.False(XmlSigner.VerifyXmlFile(resigned));
         }
     }
 }

@@ -94,6 +94,10 @@ namespace com.evtaro.einvoice.core
                 var lstNew = new List<EContract>();
                 var cert2 = Token.GetCertificate(json.TaxCode);
                 var jsonUpdate = new SignJson { PdfDatas = new List<EContract> { new EContract() } };
+                string url = System.Configuration.ConfigurationSettings.AppSettings["apiSign"] ?? "https://api.contract-signing.example";
+                // The service account and the contracts go to the contract API of the apiSign setting and to no other host.
+                if (json.UrlApi?.IsAbsoluteUri == true && Uri.Compare(json.UrlApi, new Uri(url), UriComponents.SchemeAndServer, UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) != 0)
+                    throw new Exception("INVALID_CONTENT");
                 try
                 {
                     
@@ -102,7 +106,6 @@ namespace com.evtaro.einvoice.core
                 }
                 catch (Exception)
                 {
-                    string url = System.Configuration.ConfigurationSettings.AppSettings["apiSign"] ?? "https://api.contract-signing.example";
                     URL_DATA = new Uri(new Uri(url), URL_API_DATA);
                     URL_UPDATE = new Uri(new Uri(url), URL_API_UPDATE);
                 }

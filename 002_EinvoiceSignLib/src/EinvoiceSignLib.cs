@@ -427,6 +427,10 @@ namespace EinvoiceSignLib
                     nodeSaler.AppendChild(signedXml);
                 }
             }
+            else if (sellerSigner)
+            {
+                xmlDocument.SelectSingleNode(seller).AppendChild(signedXml);
+            }
         }
 
         /// <summary>

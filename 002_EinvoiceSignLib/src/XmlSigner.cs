@@ -169,7 +169,8 @@ namespace EinvoiceSignLib
                 return false;
 
             signedXml.LoadXml(xe);
-            return signedXml.CheckSignature();
+            var cert = GetCertByXML(xmlDoc, "seller");
+            return cert != null && signedXml.CheckSignature(cert, false);
         }
 
         public static bool ValidateNgayHoaDon(XmlDocument xmldoc, X509Certificate2 cert)
@@ -307,7 +308,7 @@ namespace EinvoiceSignLib
                 bool checkId = !string.IsNullOrEmpty(signatureId);
                 foreach (XmlNode node in nodeList)
                 {
-                    if (checkId && !node.Attributes["Id"].Value.ToLower().Equals(signatureId))
+                    if (checkId && !string.Equals(node.Attributes["Id"]?.Value.ToLower(), signatureId))
                     {
                         continue;
                     }

@@ -51,15 +51,13 @@ namespace com.evtaro.einvoice.core.Utilities
             var chain = new X509Chain();
             chain.ChainPolicy.RevocationMode = X509RevocationMode.Online;
             chain.ChainPolicy.RevocationFlag = X509RevocationFlag.EntireChain;
-            chain.ChainPolicy.UrlRetrievalTimeout = new TimeSpan(1000);
+            chain.ChainPolicy.UrlRetrievalTimeout = TimeSpan.FromMilliseconds(1000);
             chain.ChainPolicy.VerificationFlags = X509VerificationFlags.NoFlag;
             chain.ChainPolicy.VerificationTime = DateTime.Now;
 
             if (!chain.Build(certificate))
                 foreach (X509ChainStatus chainstatus in chain.ChainStatus)
                 {
-                    if (chainstatus.Status == X509ChainStatusFlags.PartialChain) continue;
-                    if (chainstatus.Status == X509ChainStatusFlags.UntrustedRoot) continue;
                     if (chainstatus.Status == X509ChainStatusFlags.OfflineRevocation) continue;
                     if (chainstatus.Status == X509ChainStatusFlags.RevocationStatusUnknown) continue;
                     throw new Exception("CERT_CRL");
@@ -84,12 +82,11 @@ namespace com.evtaro.einvoice.core.Utilities
                 return false;
             }
             Logger.Infor("Request taxcode: " + taxCode);
-            foreach (var tax in taxCodes)
-                if (testTaxCode.Contains(taxCode) || testTaxCode.Contains(tax))
-                {
-                    Logger.Infor("Taxcode Test");
-                    return true;
-                }
+            if (testTaxCode.Contains(taxCode))
+            {
+                Logger.Infor("Taxcode Test");
+                return true;
+            }
 
             var input = taxCode.Replace("-", "");
             foreach (var tax in taxCodes)
