@@ -50,6 +50,7 @@ namespace Security.Tests
                     store.RemoveRange(store.Certificates.Find(X509FindType.FindBySubjectName, code, false));
                 store.AddRange(new X509Certificate2Collection(stored));
             });
+            // The store that was just added to hands back the objects added, without their key, so it is opened again.
             WithStore(StoreName.My, store => Untrusted = store.Certificates.Find(X509FindType.FindByThumbprint, untrusted.Thumbprint, false)[0]);
             WithStore(StoreName.Root, store => store.Add(Certificate));
         }
