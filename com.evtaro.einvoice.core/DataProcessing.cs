@@ -44,8 +44,7 @@ namespace com.evtaro.einvoice.core
         {
             try
             {
-                var js = JsonConvert.DeserializeObject<SignJson>(jsonString);
-                return js;
+                return JsonConvert.DeserializeObject<SignJson>(jsonString);
             }
             catch
             {
@@ -62,10 +61,9 @@ namespace com.evtaro.einvoice.core
             {
                 try
                 {
-                    var byteData = json.PdfData;
                     var cert = Token.GetCertificate(json.TaxCode);
                     Logger.Infor("get cert complete");
-                    var data = Utilities.PdfSigner.Sign(byteData, cert.Certificate);
+                    var data = Utilities.PdfSigner.Sign(json.PdfData, cert.Certificate);
                     Logger.Infor("sign complete");
                     json.PdfData = data;
                     json.Result = "OK";
@@ -92,7 +90,7 @@ namespace com.evtaro.einvoice.core
                 json.SignVersion = certVersion;
 
                 var lstNew = new List<EContract>();
-                var cert2 = Token.GetCertificate(json.TaxCode);
+                var cert = Token.GetCertificate(json.TaxCode);
                 var jsonUpdate = new SignJson { PdfDatas = new List<EContract> { new EContract() } };
                 string url = System.Configuration.ConfigurationSettings.AppSettings["apiSign"] ?? "https://api.contract-signing.example";
                 // The service account and the contracts go to the contract API of the apiSign setting and to no other host.
@@ -117,7 +115,7 @@ namespace com.evtaro.einvoice.core
 
                         jsonUpdate.PdfDatas[0] = item;
                         item.PdfData = GetDataEConTract(jsonUpdate);
-                        item.PdfData = EinvoiceSignLib.PdfSigner.Sign(item.PdfData, cert2.Certificate, item.Positions, ref json);
+                        item.PdfData = EinvoiceSignLib.PdfSigner.Sign(item.PdfData, cert.Certificate, item.Positions, ref json);
                         item.Result = "OK";
                         lstNew.Add(item);
                     }
@@ -207,9 +205,9 @@ namespace com.evtaro.einvoice.core
                         if (invoice.IsBangKe)
                         {
                             Logger.Infor("Sign BK");
-                            var xmlDoc1 = new XmlDocument();
-                            xmlDoc1.LoadXml(invoice.Manifest);
-                            invoice.Manifest = XmlSigner.Sign(xmlDoc1, cert.Certificate, Common.Uri, strSigner);
+                            var manifestDoc = new XmlDocument();
+                            manifestDoc.LoadXml(invoice.Manifest);
+                            invoice.Manifest = XmlSigner.Sign(manifestDoc, cert.Certificate, Common.Uri, strSigner);
                         }
 
                         invoice.Content = signed;
@@ -240,16 +238,15 @@ namespace com.evtaro.einvoice.core
             {
                 obj.UserName = apiUserName;
                 obj.Password =  apiPassword;
-                var result1 = JsonConvert.SerializeObject(obj);
-                var addr = URL_DATA;
-                var httpWebRequest = (HttpWebRequest)WebRequest.Create(addr);
+                var requestJson = JsonConvert.SerializeObject(obj);
+                var httpWebRequest = (HttpWebRequest)WebRequest.Create(URL_DATA);
                 httpWebRequest.Method = "POST";
                 httpWebRequest.ContentType = "application/json";
                 using (Stream stream = httpWebRequest.GetRequestStream())
                 {
                     using (StreamWriter streamWriter = new StreamWriter(stream, Encoding.ASCII))
                     {
-                        streamWriter.Write(result1);
+                        streamWriter.Write(requestJson);
                     }
                 }
 
@@ -258,11 +255,11 @@ namespace com.evtaro.einvoice.core
                 {
                     using (StreamReader streamReader = new StreamReader(stream))
                     {
-                        string result2 = streamReader.ReadToEnd();
-                        if (!string.IsNullOrEmpty(result2))
+                        string responseText = streamReader.ReadToEnd();
+                        if (!string.IsNullOrEmpty(responseText))
                         {
-                            var obj1 = JsonConvert.DeserializeObject<ResultData>(result2);
-                            result = Convert.FromBase64String(obj1.Result);
+                            var response = JsonConvert.DeserializeObject<ResultData>(responseText);
+                            result = Convert.FromBase64String(response.Result);
                         }
                     }
                 }
@@ -286,12 +283,11 @@ namespace com.evtaro.einvoice.core
             {
                 obj.UserName = apiUserName;
                 obj.Password = apiPassword;
-                var ogj = JsonConvert.SerializeObject(obj);
-                var dataBase64 = ogj.Base64Encode();
+                var requestJson = JsonConvert.SerializeObject(obj);
+                var dataBase64 = requestJson.Base64Encode();
                 var dataZip = dataBase64.CompressString();
                 var data = "{'data':'" + dataZip + "'}";
-                var addr = URL_UPDATE;
-                var httpWebRequest = (HttpWebRequest)WebRequest.Create(addr);
+                var httpWebRequest = (HttpWebRequest)WebRequest.Create(URL_UPDATE);
                 httpWebRequest.Method = "POST";
                 httpWebRequest.ContentType = "application/json";
                 httpWebRequest.ContentLength = data.Length;
@@ -307,11 +303,11 @@ namespace com.evtaro.einvoice.core
                 {
                     using (StreamReader streamReader = new StreamReader(stream))
                     {
-                        string result1 = streamReader.ReadToEnd();
-                        if (!string.IsNullOrEmpty(result1))
+                        string responseText = streamReader.ReadToEnd();
+                        if (!string.IsNullOrEmpty(responseText))
                         {
-                            var obj1 = JsonConvert.DeserializeObject<ResultGetData>(result1);
-                            result = obj1.Result;
+                            var response = JsonConvert.DeserializeObject<ResultGetData>(responseText);
+                            result = response.Result;
                         }
                     }
                 }

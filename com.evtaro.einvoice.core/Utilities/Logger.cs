@@ -31,12 +31,12 @@ namespace com.evtaro.einvoice.core.Utilities
 
         private static void WriteContent(string filePath, Exception ex = null, string inf = null)
         {
-            var desktopPath = System.IO.Path.GetTempPath() + "Esign_log\\";
-            if (!Directory.Exists(desktopPath))
+            var logFolder = System.IO.Path.GetTempPath() + "Esign_log\\";
+            if (!Directory.Exists(logFolder))
             {
-                Directory.CreateDirectory(desktopPath);
+                Directory.CreateDirectory(logFolder);
             }
-            filePath = desktopPath + filePath;
+            filePath = logFolder + filePath;
             var s = $"****** {DateTime.Now} ****** [{_thread}] [INFO] Method: {_caller} | Class: {_caller.DeclaringType}"
                     + Environment.NewLine + (inf ?? (ex?.Message + Environment.NewLine + ex?.StackTrace)) +
                     Environment.NewLine;

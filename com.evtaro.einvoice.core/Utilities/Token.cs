@@ -14,16 +14,13 @@ namespace com.evtaro.einvoice.core.Utilities
             if (mst?.Contains("0101300842") ?? false) mst = "0101300842";
             var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
             store.Open(OpenFlags.OpenExistingOnly);
-            var timeCerts = store.Certificates;
-
-            var certs = timeCerts.Find(X509FindType.FindByTimeValid, DateTime.Now, false)
+            var certs = store.Certificates.Find(X509FindType.FindByTimeValid, DateTime.Now, false)
                 .Find(X509FindType.FindBySubjectName, mst, false);
             if (certs.Count <= 0)
             {
                 store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
                 store.Open(OpenFlags.OpenExistingOnly);
-                timeCerts = store.Certificates;
-                certs = timeCerts.Find(X509FindType.FindByTimeValid, DateTime.Now, false).Find(X509FindType.FindBySubjectName, mst, false);
+                certs = store.Certificates.Find(X509FindType.FindByTimeValid, DateTime.Now, false).Find(X509FindType.FindBySubjectName, mst, false);
                 if (certs.Count <= 0)
                     throw new Exception("NO_CERT");
             }
@@ -35,9 +32,8 @@ namespace com.evtaro.einvoice.core.Utilities
             if (scollection.Count == 0) throw new Exception("CERT_CANCEL");
 
             X509Certificate2 certificate=null;
-            foreach (var x509Certificate2 in scollection)
+            foreach (var item in scollection)
             {
-                var item = (X509Certificate2)x509Certificate2;
                 if (item.IsValid(taxCode))
                 {
                     certificate = item;
