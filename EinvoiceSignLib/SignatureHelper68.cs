@@ -46,7 +46,7 @@ namespace EinvoiceSignLib
 
         private static void AddProperties(XmlDocument document, SignedXml signedXml, X509Certificate2 signingCertificate, string signer)
         {
-            var Qp = document.GetElementsByTagName("TDLap")[0].InnerText;
+            var ngayLap = document.GetElementsByTagName("TDLap")[0].InnerText;
             // Tạo xml sign
             var objectElement = document.CreateElement("Object");
 
@@ -65,7 +65,7 @@ namespace EinvoiceSignLib
             signedProperties.AppendChild(signedProperty);
 
             var signingTime = document.CreateElement("SigningTime");
-            signingTime.InnerText = DateTime.Now.ToString(Qp + "THH:mm:ss");
+            signingTime.InnerText = DateTime.Now.ToString(ngayLap + "THH:mm:ss");
             signedProperty.AppendChild(signingTime);
 
             var signingCertificateNode = document.CreateElement("SigningCertificate");
@@ -115,7 +115,7 @@ namespace EinvoiceSignLib
 
         static void GenerateXMLSign(XmlDocument xmlDocument, XmlElement signedXml, string signer)
         {
-            bool isSigner = string.IsNullOrEmpty(signer) || signer == "seller";
+            bool sellerSigner = string.IsNullOrEmpty(signer) || signer == "seller";
 
             XmlNode xmlNodeDSCKS = xmlDocument.SelectSingleNode("//DSCKS");
             if (xmlNodeDSCKS == null)
@@ -127,9 +127,9 @@ namespace EinvoiceSignLib
             {
                 var NBan = xmlDocument.CreateElement(SignatureHelper68.defaultSigner);
                 xmlNodeDSCKS.AppendChild(NBan);
-                if (isSigner) NBan.AppendChild(signedXml);
+                if (sellerSigner) NBan.AppendChild(signedXml);
             }
-            else if (isSigner)
+            else if (sellerSigner)
             {
                 xmlDocument.SelectSingleNode("//DSCKS/NBan").AppendChild(signedXml);
             }
@@ -137,9 +137,9 @@ namespace EinvoiceSignLib
             {
                 var NMua = xmlDocument.CreateElement(SignatureHelper68.defaultSignerBuyer);
                 xmlNodeDSCKS.AppendChild(NMua);
-                if (!isSigner) NMua.AppendChild(signedXml);
+                if (!sellerSigner) NMua.AppendChild(signedXml);
             }
-            else if (!isSigner)
+            else if (!sellerSigner)
             {
                 xmlDocument.SelectSingleNode("//DSCKS/NMua").AppendChild(signedXml);
             }

@@ -113,9 +113,9 @@ namespace EinvoiceSignLib
             var signedProperty = document.CreateElement("SignatureProperty");
             signedProperties.AppendChild(signedProperty);
 
-            var Qp = document.GetElementsByTagName("inv:signedDate")[0].InnerText;
+            var signedDate = document.GetElementsByTagName("inv:signedDate")[0].InnerText;
             var signingTime = document.CreateElement("SigningTime");
-            signingTime.InnerText = DateTime.Now.ToString(Qp + "THH:mm:ss");
+            signingTime.InnerText = DateTime.Now.ToString(signedDate + "THH:mm:ss");
             signedProperty.AppendChild(signingTime);
 
             var signingCertificateNode = document.CreateElement("SigningCertificate");
@@ -162,9 +162,7 @@ namespace EinvoiceSignLib
         public static bool VerifyXmlFile(XmlDocument xmlDoc)
         {
             var signedXml = new SignedXml(xmlDoc);
-            var nodeList = xmlDoc.SelectSingleNode("//*[@Id='seller']");
-            var nodeListSign = xmlDoc.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl);
-            XmlElement xe = (XmlElement)nodeList;
+            XmlElement xe = (XmlElement)xmlDoc.SelectSingleNode("//*[@Id='seller']");
             if (xe == null)
                 return false;
 
@@ -312,11 +310,6 @@ namespace EinvoiceSignLib
                     {
                         continue;
                     }
-
-                    string certString = string.Empty;
-                    if (node["KeyInfo"] != null && node["KeyInfo"]["X509Data"] != null &&
-                        node["KeyInfo"]["X509Data"]["X509Certificate"] != null)
-                        certString = node["KeyInfo"]["X509Data"]["X509Certificate"].InnerText;
 
                     signedXml.LoadXml((XmlElement)node);
                     foreach (var keyInfoClause in signedXml.KeyInfo)
